@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine, Unity.Collections): only the members the mod and
 // examples/Game call. AddComponent makes the component and runs its Awake and then its Start, as
-// the engine does; live components are kept in a plain list for FindObjectOfType.
+// the engine does; live components are kept in a plain list for FindObjectOfType. A destroyed
+// object compares equal to null, as in the engine.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -18,8 +19,14 @@ namespace UnityEngine
         private static readonly List<Object> Live = new List<Object>();
         public string name;
         public HideFlags hideFlags;
+        private bool destroyed;
 
         internal static void Keep(Object obj) { Live.Add(obj); }
+        public static void Destroy(Object obj) { if (obj is null) return; obj.destroyed = true; Live.Remove(obj); }
+        public static bool operator ==(Object a, Object b) { return a is null || a.destroyed ? b is null || b.destroyed : ReferenceEquals(a, b); }
+        public static bool operator !=(Object a, Object b) { return !(a == b); }
+        public override bool Equals(object other) { return other is Object obj && this == obj; }
+        public override int GetHashCode() { return base.GetHashCode(); }
         public static T FindObjectOfType<T>() where T : Object { return Live.OfType<T>().FirstOrDefault(); }
     }
 

@@ -32,6 +32,7 @@ public class JobTests
     [Fact]
     public void CatalogSuitsAreRegisteredSoldAndDressedWithTheirOwnTexture()
     {
+        string store = Host.Run("terminal store");
         Material orange = StartOfRound.Instance.unlockablesList.unlockables[0].suitMaterial;
         Assert.Equal("Orange suit", StartOfRound.Instance.unlockablesList.unlockables[0].unlockableName);
         foreach (JokeSuit suit in JokeSuitCatalog.Suits)
@@ -44,7 +45,12 @@ public class JobTests
             Assert.Equal(suit.Free, item.alreadyUnlocked);
             Assert.Equal(suit.Free, item.shopSelectionNode == null);
         }
-        Assert.Contains("* Banana suit  //  Price: 250 pts", Host.Run("terminal store"));
+        Assert.Contains("* Banana suit  //  Price: 250 pts", store);
+        // The ship's scene loads again: the suit's material is rebuilt and the old one released.
+        Material before = Suit("Clown suit").suitMaterial;
+        new GameObject().AddComponent<StartOfRound>();
+        Assert.True(before == null);
+        Assert.Equal("Clown suit", Suit("Clown suit").suitMaterial.GetTexture("_MainTex").name);
     }
 
     [Fact]

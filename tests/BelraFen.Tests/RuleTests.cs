@@ -88,11 +88,11 @@ public class RuleTests
     [Fact]
     public void SaveSkipsTheChallengeFileReadsDamageAsZeroAndStartsOverWhenFiredOrNew()
     {
+        Host.Run("fired", "sell 500", "save");
         GameNetworkManager game = GameNetworkManager.Instance;
         var terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
         try
         {
-            Host.Run("fired", "sell 500", "save");
             Assert.Equal(100, ES3.Load(CosmeticPoints.SaveKey, "LCSaveFile1", -1));
             Host.Run("fired");
             Assert.Equal(0, ES3.Load(CosmeticPoints.SaveKey, "LCSaveFile1", -1));

@@ -129,6 +129,8 @@ namespace BelraFen.Features
                 }
                 foreach (var entry in Entries)
                 {
+                    // The material of the previous Awake is marked never-unload, so it is released here.
+                    if (entry.Item.suitMaterial != null) UnityEngine.Object.Destroy(entry.Item.suitMaterial);
                     var material = new Material(baseMaterial)
                     {
                         name = "QuadenexSuit_" + entry.Suit.Name,
